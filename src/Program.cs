@@ -51,7 +51,7 @@ namespace UpdateRepository
 
             // Retrieve storage account from connection string.
             writeOut("Connecting to Azure");
-            string connectionString = "DefaultEndpointsProtocol=https;AccountName=<account-name>;AccountKey=<account-key>";
+            string connectionString = Environment.GetEnvironmentVariable("AZURE_STORAGE_CONNECTION_STRING") ?? "DefaultEndpointsProtocol=https;AccountName=<account-name>;AccountKey=<account-key>";
             CloudStorageAccount storageAccount = CloudStorageAccount.Parse(connectionString);
 
             // Create the blob client.
@@ -65,7 +65,7 @@ namespace UpdateRepository
             CloudBlockBlob blockBlob = container.GetBlockBlobReference(fileName);
             // This throws if the blob does not exist, before any local file is written, but after
             // the old file has already been moved to backup.
-            blockBlob.FetchAttributes();
+            blockBlob.FetchAttributesAsync().Wait();
 
             //Perform Download
             writeOut("Downloading to:\n" + repFilePath);            
