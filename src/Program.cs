@@ -43,11 +43,6 @@ namespace UpdateRepository
             string backupFilePath = Path.Combine(folder, Path.GetFileNameWithoutExtension(repFilePath) + DateTime.Now.ToString("yyyyMMddHHmmss") + Path.GetExtension(repFilePath));
 
             writeOut("Using path:\n" + repFilePath);
-            writeOut("Creating backup copy at:\n" + backupFilePath);
-
-            //Move existing file to backup
-            try { File.Move(repFilePath, backupFilePath); }
-            catch (FileNotFoundException) { writeOut(fileName + " does not already exist so no need to backup"); }
 
             // Retrieve storage account from connection string.
             writeOut("Connecting to Azure");
@@ -63,9 +58,15 @@ namespace UpdateRepository
             //Finding Blob Reference
             writeOut("Finding " + fileName + " in Azure Storage");
             CloudBlockBlob blockBlob = container.GetBlockBlobReference(fileName);
-            // This throws if the blob does not exist, before any local file is written, but after
-            // the old file has already been moved to backup.
+            // This throws if the blob does not exist, before the old file is moved to backup or
+            // any local file is written.
             blockBlob.FetchAttributesAsync().Wait();
+
+            writeOut("Creating backup copy at:\n" + backupFilePath);
+
+            //Move existing file to backup
+            try { File.Move(repFilePath, backupFilePath); }
+            catch (FileNotFoundException) { writeOut(fileName + " does not already exist so no need to backup"); }
 
             //Perform Download
             writeOut("Downloading to:\n" + repFilePath);            

@@ -74,9 +74,12 @@ namespace UpdateRepository.Tests
             Assert.Contains("Press Enter to Exit", output);
 
             string name = Guid.NewGuid().ToString("N") + ".dll";
-            output = run(newFolder(name, null), name);
+            string folder = newFolder(name, "v1");
+            output = run(folder, name);
             Assert.Contains("Error:", output);
             Assert.Contains("The specified blob does not exist", output);
+            Assert.Equal(new[] { Path.Combine(folder, name) }, Directory.GetFiles(folder));
+            Assert.Equal("v1", File.ReadAllText(Path.Combine(folder, name)));
         }
     }
 }
