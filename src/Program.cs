@@ -73,7 +73,12 @@ namespace UpdateRepository
             // FileMode.Create overwrites the file at repFilePath; the old copy was already moved
             // to the backup name. Wait() blocks until the download ends, and a failure reaches
             // Main as an AggregateException.
-            blockBlob.DownloadToFileAsync(repFilePath, FileMode.Create).Wait();
+            try
+            {
+                blockBlob.DownloadToFileAsync(repFilePath, FileMode.Create).Wait();
+            }
+            //Put the backup back if the download fails
+            catch { if (File.Exists(backupFilePath)) File.Move(backupFilePath, repFilePath, true); throw; }
             writeOut("Downloaded");
         }
 

@@ -66,7 +66,7 @@ namespace UpdateRepository.Tests
         }
 
         [Fact]
-        public void ErrorsAreShownAndWaitForEnter()
+        public async Task ErrorsAreShownAndWaitForEnter()
         {
             string output = run();
             Assert.Contains("Error:", output);
@@ -78,6 +78,15 @@ namespace UpdateRepository.Tests
             output = run(folder, name);
             Assert.Contains("Error:", output);
             Assert.Contains("The specified blob does not exist", output);
+            Assert.Equal(new[] { Path.Combine(folder, name) }, Directory.GetFiles(folder));
+            Assert.Equal("v1", File.ReadAllText(Path.Combine(folder, name)));
+
+            //A download that fails after the backup puts the old file back
+            CloudBlockBlob blob = container.GetBlockBlobReference(name);
+            await blob.UploadTextAsync("v2");
+            blob.Properties.ContentMD5 = "AAAAAAAAAAAAAAAAAAAAAA==";
+            await blob.SetPropertiesAsync();
+            Assert.Contains("MD5", run(folder, name));
             Assert.Equal(new[] { Path.Combine(folder, name) }, Directory.GetFiles(folder));
             Assert.Equal("v1", File.ReadAllText(Path.Combine(folder, name)));
         }
